@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal static class Program {
-    public const string BaseUrl = "https://downloads.example";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("LANCEUR_URL") ?? "https://downloads.example";
 
     [STAThread]
     static void Main() {
