@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -14,9 +15,14 @@ public class LauncherTests : IDisposable {
     static string manifest;
     static byte[] archive;
     static int archiveRequests;
+    // The game stand-in, built beside the tests.
+    static readonly string StandIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PongRoyale.exe");
 
     readonly string data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     readonly string root;
+
+    string Exe { get { return Path.Combine(root, "jeu", "Windows", "PongRoyale.exe"); } }
+    string Marker { get { return Path.Combine(root, "installe.txt"); } }
 
     static LauncherTests() {
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -53,12 +59,11 @@ public class LauncherTests : IDisposable {
         Directory.Delete(data, true);
     }
 
-    // A zip of the game stand-in as the server publishes it, plus the named extra files.
-    static byte[] Zip(params string[] extra) {
+    // The game stand-in packed as the server publishes it.
+    static byte[] Zip() {
         MemoryStream ms = new MemoryStream();
         using (ZipArchive z = new ZipArchive(ms, ZipArchiveMode.Create)) {
-            z.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PongRoyale.exe"), "Windows/PongRoyale.exe");
-            foreach (string name in extra) z.CreateEntry(name);
+            z.CreateEntryFromFile(StandIn, "Windows/PongRoyale.exe");
         }
         return ms.ToArray();
     }
@@ -73,6 +78,22 @@ public class LauncherTests : IDisposable {
         archive = zip;
         manifest = "{\"version\": \"" + version + "\", \"windows\": {\"url\": \"jeu.zip\", \"sha256\": \""
             + (hash ?? Hash(zip)).ToUpperInvariant() + "\", \"size\": " + zip.Length + "}}";
+    }
+
+    // An install as an earlier run leaves it, with a file that only this install has.
+    void Install(string marker) {
+        Directory.CreateDirectory(Path.GetDirectoryName(Exe));
+        File.Copy(StandIn, Exe);
+        File.WriteAllText(Path.Combine(root, "jeu", "ancien.txt"), "");
+        File.WriteAllText(Marker, marker);
+    }
+
+    static void AssertFailed(LauncherForm form, string status, bool playAnyway) {
+        Assert.False(form.IsDisposed);
+        Assert.Equal(status, form.Controls[1].Text);
+        Assert.True(form.Controls[4].Visible);
+        Assert.Equal(playAnyway, form.Controls[5].Visible);
+        form.Dispose();
     }
 
     // Shows the form as Main does and pumps messages until it closes or Retry shows.
@@ -90,11 +111,92 @@ public class LauncherTests : IDisposable {
     public void FreshInstall() {
         byte[] zip = Zip();
         Publish("1.0", zip);
-        LauncherForm form = Show();
-        Assert.True(form.IsDisposed);
-        Assert.True(File.Exists(Path.Combine(root, "jeu", "Windows", "PongRoyale.exe")));
-        Assert.Equal(Hash(zip), File.ReadAllText(Path.Combine(root, "installe.txt")));
+        Assert.True(Show().IsDisposed);
+        Assert.True(File.Exists(Exe));
+        Assert.Equal(Hash(zip), File.ReadAllText(Marker));
         Assert.False(File.Exists(Path.Combine(root, "jeu.zip.part")));
         Assert.False(Directory.Exists(Path.Combine(root, "jeu.nouveau")));
+    }
+
+    [Fact]
+    public void UpToDateStartsWithoutDownloading() {
+        byte[] zip = Zip();
+        Install(Hash(zip));
+        Publish("1.0", zip);
+        Assert.True(Show().IsDisposed);
+        Assert.Equal(0, archiveRequests);
+    }
+
+    [Fact]
+    public void UpdateReplacesTheOldInstall() {
+        byte[] zip = Zip();
+        Install("ancien");
+        Publish("2.0", zip);
+        Assert.True(Show().IsDisposed);
+        Assert.False(File.Exists(Path.Combine(root, "jeu", "ancien.txt")));
+        Assert.True(File.Exists(Exe));
+        Assert.Equal(Hash(zip), File.ReadAllText(Marker));
+    }
+
+    [Fact]
+    public void OfflineStartsTheInstalledGameElseFails() {
+        AssertFailed(Show(), "Impossible de joindre le serveur de téléchargement.", false);
+        Install("ancien");
+        Assert.True(Show().IsDisposed);
+    }
+
+    [Fact]
+    public void DamagedDownloadLeavesTheInstall() {
+        Install("ancien");
+        Publish("2.0", Zip(), Hash(new byte[0]));
+        AssertFailed(Show(), "Le téléchargement est abîmé.", true);
+        Assert.False(File.Exists(Path.Combine(root, "jeu.zip.part")));
+        Assert.True(File.Exists(Path.Combine(root, "jeu", "ancien.txt")));
+        Assert.Equal("ancien", File.ReadAllText(Marker));
+    }
+
+    [Fact]
+    public void RunningGameHoldsTheUpdate() {
+        // Under Mono a managed process is named mono-sgen, so a native program runs under the
+        // game's name.
+        string copy = Path.Combine(data, "natif", "PongRoyale");
+        Directory.CreateDirectory(Path.GetDirectoryName(copy));
+        File.Copy("/bin/sleep", copy);
+        using (Process game = Process.Start(copy, "60")) {
+            try {
+                Publish("2.0", Zip());
+                AssertFailed(Show(), "Une mise à jour est disponible (version 2.0).", false);
+                Assert.Equal(0, archiveRequests);
+            } finally {
+                game.Kill();
+            }
+        }
+    }
+
+    [Fact]
+    public void RetryAndPlayAnyway() {
+        LauncherForm form = Show();
+        Publish("1.0", Zip());
+        ((Button)form.Controls[4]).PerformClick();
+        Assert.True(Show(form).IsDisposed);
+        Assert.True(File.Exists(Exe));
+
+        Publish("2.0", Zip(), Hash(new byte[0]));
+        form = Show();
+        ((Button)form.Controls[5]).PerformClick();
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void ErrorsAreShownNotThrown() {
+        Install("ancien");
+        Publish("2.0", Encoding.UTF8.GetBytes("pas un zip"));
+        AssertFailed(Show(), "Quelque chose s'est mal passé.", true);
+        Assert.True(File.Exists(Path.Combine(root, "jeu", "ancien.txt")));
+        Assert.Equal("ancien", File.ReadAllText(Marker));
+
+        File.WriteAllText(Exe, "pas un programme");
+        File.WriteAllText(Marker, Hash(archive));
+        AssertFailed(Show(), "Impossible de lancer le jeu.", true);
     }
 }
